@@ -10,7 +10,6 @@ using Sitecore.Modules.EmailCampaign.Messages;
 using Sitecore.Modules.EmailCampaign.Recipients;
 using Sitecore.Modules.EmailCampaign.Validators;
 using Sitecore.Modules.EmailCampaign.Xdb;
-using Sitecore.Security.Accounts;
 using Sitecore.WFFM.Abstractions.Actions;
 using Sitecore.WFFM.Abstractions.Dependencies;
 using Sitecore.WFFM.Abstractions.Shared;

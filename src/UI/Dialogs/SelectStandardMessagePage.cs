@@ -3,7 +3,6 @@ using System.Web.UI;
 using Sitecore.Diagnostics;
 using Sitecore.Globalization;
 using Sitecore.Modules.EmailCampaign.Messages;
-using Sitecore.Modules.EmailCampaign.Services;
 using Sitecore.Web;
 using Sitecore.Web.UI.HtmlControls;
 using Sitecore.Web.UI.Pages;

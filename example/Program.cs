@@ -1,0 +1,80 @@
+// The example plays the host: the forms module that asks the save action's state and runs it on
+// submit, and, for the dialogs, the shell and the browser. It prints what came back.
+using System;
+using System.IO;
+using System.Linq;
+using Sitecore.Configuration;
+using Sitecore.Data;
+using Sitecore.Form.Core.Utility;
+using Sitecore.Modules.EmailCampaign;
+using Sitecore.WFFM.Abstractions.Actions;
+using Sitecore.WFFM.Exm.SaveAction;
+
+namespace Example
+{
+  public static class Program
+  {
+    public const string Usage = "usage: Example <content file> state\n"
+      + "       Example <content file> send <parameters file> <Field>=<value>...";
+
+    public static int Main(string[] args)
+    {
+      return Run(args, Console.Out);
+    }
+
+    public static int Run(string[] args, TextWriter output)
+    {
+      if (args.Length < 2)
+      {
+        output.WriteLine(Usage);
+        return 2;
+      }
+
+      Factory.Load(args[0]);
+      try
+      {
+        switch (args[1])
+        {
+          case "state":
+            output.WriteLine(new SendStandardMessage().QueryState(new ActionQueryContext()));
+            return 0;
+          case "send" when args.Length >= 3:
+            Send(File.ReadAllText(args[2]), args.Skip(3).ToArray(), output);
+            return 0;
+          default:
+            output.WriteLine(Usage);
+            return 2;
+        }
+      }
+      catch (Exception ex)
+      {
+        output.WriteLine("error: " + (ex.InnerException ?? ex).Message);
+        return 1;
+      }
+    }
+
+    /// <summary>What the forms module does on submit: the action gets its parameters, then runs on the fields.</summary>
+    private static void Send(string parameters, string[] fieldValues, TextWriter output)
+    {
+      var action = new SendStandardMessage();
+      var values = ParametersUtil.XmlToNameValueCollection(parameters, false);
+      foreach (var key in values.AllKeys)
+      {
+        var property = action.GetType().GetProperty(key);
+        property.SetValue(action, Convert.ChangeType(values[key], property.PropertyType));
+      }
+
+      var fields = new AdaptedResultList(fieldValues.Select(f => f.Split(new[] { '=' }, 2))
+        .Select(f => new AdaptedControlResult(f[0], f.Length > 1 ? f[1] : string.Empty)));
+      // The command names no form, and the action reads only the fields.
+      action.Execute(new ID(Guid.Empty), fields);
+      foreach (var sent in EcmModule.Outbox)
+      {
+        output.WriteLine("to: " + sent.To);
+        output.WriteLine("subject: " + sent.Subject);
+        output.WriteLine("body: " + sent.Body);
+        output.WriteLine(sent.Async ? "sent asynchronously" : "sent synchronously");
+      }
+    }
+  }
+}
