@@ -1,12 +1,17 @@
 // The example plays the host: the forms module that asks the save action's state and runs it on
 // submit, and, for the dialogs, the shell and the browser. It prints what came back.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
+using System.Web;
 using Sitecore.Configuration;
 using Sitecore.Data;
 using Sitecore.Form.Core.Utility;
 using Sitecore.Modules.EmailCampaign;
+using Sitecore.Text;
+using Sitecore.Web;
 using Sitecore.WFFM.Abstractions.Actions;
 using Sitecore.WFFM.Exm.SaveAction;
 
@@ -15,7 +20,8 @@ namespace Example
   public static class Program
   {
     public const string Usage = "usage: Example <content file> state\n"
-      + "       Example <content file> send <parameters file> <Field>=<value>...";
+      + "       Example <content file> send <parameters file> <Field>=<value>...\n"
+      + "       Example <content file> select [<message id>] [ok <node id> | ok | dblclick <node id>]";
 
     public static int Main(string[] args)
     {
@@ -40,6 +46,9 @@ namespace Example
             return 0;
           case "send" when args.Length >= 3:
             Send(File.ReadAllText(args[2]), args.Skip(3).ToArray(), output);
+            return 0;
+          case "select":
+            Select(args[0], args.Skip(2).ToArray(), output);
             return 0;
           default:
             output.WriteLine(Usage);
@@ -74,6 +83,40 @@ namespace Example
         output.WriteLine("subject: " + sent.Subject);
         output.WriteLine("body: " + sent.Body);
         output.WriteLine(sent.Async ? "sent asynchronously" : "sent synchronously");
+      }
+    }
+  
+    /// <summary>The shell opens the message picker, shows its tree, then clicks on the same page as asked.</summary>
+    private static void Select(string contentFile, string[] steps, TextWriter output)
+    {
+      var url = new UrlString(UIUtil.GetUri("control:Forms.SelectStandardMessage"));
+      if (steps.Length > 0 && steps[0] != "ok" && steps[0] != "dblclick")
+      {
+        url.Append("message", steps[0]);
+        steps = steps.Skip(1).ToArray();
+      }
+
+      var host = WebHost.Start(contentFile);
+      var page = host.Request(url.ToString(), null);
+      var selected = string.Empty;
+      foreach (Match node in Regex.Matches(page, "<div class=\"node([^\"]*)\" id=\"([^\"]*)\" data-depth=\"(\\d+)\">([^<]*)</div>"))
+      {
+        output.WriteLine("{0}{1} {2}{3}", new string(' ', 2 * int.Parse(node.Groups[3].Value)), node.Groups[2].Value,
+          HttpUtility.HtmlDecode(node.Groups[4].Value), node.Groups[1].Value.Replace(" ", " *"));
+        selected = node.Groups[1].Value.Contains("selected") ? node.Groups[2].Value : selected;
+      }
+
+      if (steps.Length > 0)
+      {
+        var response = host.Request(url.ToString(), new Dictionary<string, string>
+        {
+          ["__EVENT"] = steps[0],
+          ["__SELECTED"] = steps.Length > 1 ? steps[1] : selected
+        });
+        foreach (var command in WebHost.Commands(response))
+        {
+          output.WriteLine(command);
+        }
       }
     }
   }

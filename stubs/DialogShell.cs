@@ -127,6 +127,9 @@ namespace Sitecore.Web.UI.Pages
   /// </summary>
   public class DialogForm : Page
   {
+    /// <summary>The request being served, also for a page kept from an earlier one.</summary>
+    protected override HttpContext Context => HttpContext.Current;
+
     public override void ProcessRequest(HttpContext context)
     {
       var key = "dialog:" + context.Request.Path;
@@ -187,7 +190,7 @@ namespace Sitecore.Web.UI.Pages
 namespace Sitecore.Web.UI.XmlControls
 {
   /// <summary>A dialog frame: its Header and Text show above its content.</summary>
-  public class XmlControl : HtmlGenericControl
+  public class XmlControl : HtmlContainerControl
   {
     public XmlControl() : base("div") { }
 
@@ -213,7 +216,7 @@ namespace Sitecore.Web.UI.WebControls
   }
 
   /// <summary>A layout grid; extensible properties go onto the cell's control as attributes.</summary>
-  public class GridPanel : HtmlGenericControl
+  public class GridPanel : HtmlContainerControl
   {
     public GridPanel() : base("div") { }
 
@@ -232,7 +235,7 @@ namespace Sitecore.Web.UI.WebControls
 
 namespace Sitecore.Web.UI.HtmlControls
 {
-  public class GenericControl : HtmlGenericControl
+  public class GenericControl : HtmlContainerControl
   {
     public GenericControl(string tag) : base(tag) { }
 
