@@ -21,7 +21,9 @@ namespace Example
   {
     public const string Usage = "usage: Example <content file> state\n"
       + "       Example <content file> send <parameters file> <Field>=<value>...\n"
-      + "       Example <content file> select [<message id>] [ok <node id> | ok | dblclick <node id>]";
+      + "       Example <content file> select [<message id>] [ok <node id> | ok | dblclick <node id>]\n"
+      + "       Example <content file> wizard <form id> <parameters file, or -> [browse <message id> | visitor | email <address>\n"
+      + "         | wait on|off | token <name>=<value> | next | back | finish]...";
 
     public static int Main(string[] args)
     {
@@ -49,6 +51,9 @@ namespace Example
             return 0;
           case "select":
             Select(args[0], args.Skip(2).ToArray(), output);
+            return 0;
+          case "wizard" when args.Length >= 4:
+            Wizard(args[0], args[2], args[3], args.Skip(4).ToArray(), output);
             return 0;
           default:
             output.WriteLine(Usage);
@@ -117,6 +122,62 @@ namespace Example
         {
           output.WriteLine(command);
         }
+      }
+    }
+  
+    /// <summary>
+    /// The forms designer opens the action's wizard with its parameters, and the browser clicks
+    /// through it: it keeps its page and posts its inputs, as the client commands change them.
+    /// </summary>
+    private static void Wizard(string contentFile, string formId, string parametersFile, string[] steps, TextWriter output)
+    {
+      var host = WebHost.Start(contentFile);
+      var key = host.Request("/designer.ashx", new Dictionary<string, string> { ["params"] = parametersFile == "-" ? string.Empty : File.ReadAllText(parametersFile) });
+      var url = "/UI/Dialogs/SendStandardMessagePage.aspx?id=" + HttpUtility.UrlEncode(formId) + "&db=master&la=en&params=" + key;
+      var browser = new WizardBrowser(host, url);
+      browser.Show(output);
+      for (var i = 0; i < steps.Length; i++)
+      {
+        switch (steps[i])
+        {
+          case "browse":
+            var picker = WebHost.Argument(browser.Post("__EVENT", "OnBrowsePage").Single(c => c.StartsWith("ShowModalDialog")), 0);
+            host.Request(picker, null);
+            var picked = WebHost.Commands(host.Request(picker, new Dictionary<string, string>
+            {
+              ["__EVENT"] = "ok",
+              ["__SELECTED"] = ID.Parse(steps[++i]).ToShortID().ToString()
+            })).FirstOrDefault(c => c.StartsWith("SetDialogValue"));
+            browser.Post("__RESULT", picked == null ? string.Empty : WebHost.Argument(picked, 0));
+            break;
+          case "visitor":
+            browser.Form["UseVisitor"] = "UseCurrentVisitor";
+            break;
+          case "email":
+            browser.Form["UseVisitor"] = "UseVisitor";
+            browser.Form["EmailField"] = steps[++i];
+            break;
+          case "wait":
+            browser.Form.Remove("WaitForConfirmationCheckbox");
+            if (steps[++i] == "on")
+            {
+              browser.Form["WaitForConfirmationCheckbox"] = "on";
+            }
+
+            break;
+          case "token":
+            var token = steps[++i].Split(new[] { '=' }, 2);
+            browser.Form["it_" + token[0]] = token[1];
+            break;
+          case "back":
+            browser.Post("__EVENT", "back");
+            break;
+          default:
+            browser.Post("__EVENT", "next");
+            break;
+        }
+
+        browser.Show(output);
       }
     }
   }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Xml.Linq;
 using Xunit;
 
@@ -14,6 +15,8 @@ namespace BackEnd.Tests
     public const string Thanks = "{A1F0C2D3-0006-4000-8000-000000000006}";
 
     public static string Content => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "content.xml");
+
+    public static string Run(System.Collections.Generic.IEnumerable<string> args) { return Run(args.ToArray()); }
 
     public static string Run(params string[] args)
     {
