@@ -77,7 +77,8 @@ namespace Example
     /// <summary>Takes the inputs of the HTML, or, from a whole page after a postback, only its state fields.</summary>
     private void Take(string html, bool inputs)
     {
-      _page = Regex.Match(html, "<div id=\"(\\w+)\"[^>]*data-wizard-page=\"active\"").Groups[1].Value is var page && page.Length > 0 ? page : _page;
+      var page = Regex.Match(html, "<div id=\"(\\w+)\"[^>]*data-wizard-page=\"active\"");
+      _page = page.Success ? page.Groups[1].Value : _page;
       var button = Regex.Match(html, "<button id=\"NextButton\"[^>]*>([^<]*)</button>");
       _nextButton = button.Success ? button.Groups[1].Value : _nextButton;
       foreach (Match input in Regex.Matches(html, "<input\\b([^>]*)>"))

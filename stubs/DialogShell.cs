@@ -111,9 +111,15 @@ namespace Sitecore.Web.UI.Sheer
     internal static void Run(Page page, string method, ClientPipelineArgs args)
     {
       HttpContext.Current.Items["ContinuationManager"] = new ContinuationManager { CurrentArgs = args };
+      Invoke(page, method);
+      page.Session["continuation"] = args.Waiting ? method : null;
+    }
+
+    /// <summary>Runs the page method that a client event names.</summary>
+    internal static void Invoke(Page page, string method)
+    {
       page.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)
         .Invoke(page, null);
-      page.Session["continuation"] = args.Waiting ? method : null;
     }
   }
 }
@@ -173,7 +179,7 @@ namespace Sitecore.Web.UI.Pages
       {
         foreach (var tree in trees.Where(t => !string.IsNullOrEmpty(t.DblClick)))
         {
-          GetType().GetMethod(tree.DblClick, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(this, null);
+          ContinuationManager.Invoke(this, tree.DblClick);
         }
       }
 
