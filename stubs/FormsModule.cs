@@ -10,7 +10,6 @@ using System.Xml.Linq;
 using Sitecore.Data;
 using Sitecore.Data.Items;
 using Sitecore.WFFM.Abstractions.Actions;
-using Sitecore.WFFM.Abstractions.Data;
 using Sitecore.WFFM.Abstractions.Shared;
 
 namespace Sitecore.WFFM.Abstractions.Actions
@@ -98,16 +97,6 @@ namespace Sitecore.WFFM.Abstractions.Dependencies
   }
 }
 
-namespace Sitecore.WFFM.Abstractions.Data
-{
-  public interface IFieldItem
-  {
-    ID ID { get; }
-
-    string Name { get; }
-  }
-}
-
 namespace Sitecore.Forms.Core.Data
 {
   /// <summary>A form item: its child items are its fields.</summary>
@@ -117,10 +106,10 @@ namespace Sitecore.Forms.Core.Data
 
     public FormItem(Item item) { _item = item; }
 
-    public IFieldItem[] Fields => _item.Children.Select(child => (IFieldItem)new FieldItem(child)).ToArray();
+    public FieldItem[] Fields => _item.Children.Select(child => new FieldItem(child)).ToArray();
   }
 
-  public class FieldItem : IFieldItem
+  public class FieldItem
   {
     private readonly Item _item;
 

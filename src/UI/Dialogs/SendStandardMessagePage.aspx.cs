@@ -21,7 +21,6 @@ namespace Sitecore.WFFM.Exm.UI.Dialogs
   using Sitecore.Modules.EmailCampaign.Messages;
   using Sitecore.StringExtensions;
   using Sitecore.Text;
-  using Sitecore.WFFM.Abstractions.Data;
   using Sitecore.WFFM.Abstractions.Dependencies;
   using Sitecore.Web;
   using Sitecore.Web.UI.HtmlControls;
@@ -398,9 +397,8 @@ namespace Sitecore.WFFM.Exm.UI.Dialogs
     /// <param name="img">The img.</param>
     protected void FillContextMenu(ContextMenu menu, Edit insertValueTo, GenericControl link, Image img)
     {
-      foreach (IFieldItem wffmFieldItem in this.FormItem.Fields)
+      foreach (FieldItem fieldItem in this.FormItem.Fields)
       {
-        var fieldItem = (FieldItem)wffmFieldItem;
         menu.Add(fieldItem.Name, string.Empty, "AddValue(\"{0}\", \"{1}\")".FormatWith(fieldItem.Name, insertValueTo.ID));
       }
 
@@ -423,19 +421,16 @@ namespace Sitecore.WFFM.Exm.UI.Dialogs
     {
       fieldList.Items.Clear();
 
-      var fieldFields = new FormItem(CurrentDatabase.GetItem(CurrentID)).Fields;
-      foreach (IFieldItem wffmFieldItem in fieldFields)
+      foreach (FieldItem fieldItem in this.FormItem.Fields)
       {
-        var fieldItem = (FieldItem)wffmFieldItem;
-
         // An empty allowedTypes admits every field; otherwise the match is a substring test on the
         // type ID text.
-        if (!string.IsNullOrEmpty(allowedTypes) && !allowedTypes.Contains((fieldItem.TypeID).ToString()))
+        if (!string.IsNullOrEmpty(allowedTypes) && !allowedTypes.Contains(fieldItem.TypeID.ToString()))
         {
           continue;
         }
 
-        var listItem = new ListItem(fieldItem.FieldDisplayName, (fieldItem.ID).ToString());
+        var listItem = new ListItem(fieldItem.FieldDisplayName, fieldItem.ID.ToString());
 
         if (listItem.Value == defaultValue)
         {
@@ -637,15 +632,15 @@ namespace Sitecore.WFFM.Exm.UI.Dialogs
     }
 
     /// <summary>
-    /// Determines whether [is not inline javascript] [the specified f].
+    /// Determines whether the script file is not inline javascript: none of the scripts present at init has its source.
     /// </summary>
-    /// <param name="f">The f.</param>
+    /// <param name="scriptFile">The script file.</param>
     /// <returns>
-    ///   <c>true</c> if [is not inline javascript] [the specified f]; otherwise, <c>false</c>.
+    ///   <c>true</c> if no script present at init has the script file's source; otherwise, <c>false</c>.
     /// </returns>
-    private bool IsNotInlineJavascript(ScriptFile f)
+    private bool IsNotInlineJavascript(ScriptFile scriptFile)
     {
-      return this._scripts.FirstOrDefault(s => s.Src == f.Src) == null;
+      return this._scripts.FirstOrDefault(s => s.Src == scriptFile.Src) == null;
     }
 
     /// <summary>
@@ -749,10 +744,8 @@ namespace Sitecore.WFFM.Exm.UI.Dialogs
         ID = menuID
       };
 
-      foreach (IFieldItem wffmFieldItem in this.FormItem.Fields)
+      foreach (FieldItem fieldItem in this.FormItem.Fields)
       {
-        var fieldItem = (FieldItem)wffmFieldItem;
-
         var menuItem = menu.Add(fieldItem.Name, string.Empty, string.Empty);
         menuItem.Attributes["onclick"] = "javascript:return scForm.OnContextMenuClick(this, event, '{0}', '{1}')".FormatWith(fieldItem.Name, tokenEdit.ID);
       }
